@@ -52,8 +52,8 @@ class Contador {
 	Console.WriteLine("");
 
 	//search tsMuxeR
-	if(File.Exists("tsMuxeR\\tsMuxeR.exe")){
-	tsmuxerfile="tsMuxeR\\tsMuxeR.exe";
+	if(File.Exists("tsMuxeR/tsMuxeR.exe")){
+	tsmuxerfile="tsMuxeR/tsMuxeR.exe";
 	}else if (File.Exists("tsMuxeR.exe")){
 	tsmuxerfile="tsMuxeR.exe";
 	}
@@ -213,7 +213,7 @@ class Contador {
 	//download all file parts, in order, use http as protocol
 	foreach (Group match in matches)
 	{
-	DownLoadFileInBackground2(urlParcial+match.Value,tempFolder+"\\part"+i+".ts");
+	DownLoadFileInBackground2(urlParcial+match.Value,tempFolder+"/part"+i+".ts");
 	i++;
 	}
 
@@ -247,14 +247,14 @@ class Contador {
 	tsmuxArgs.RedirectStandardOutput = true;
 	tsmuxArgs.FileName = tsmuxerfile;
 	tsmuxArgs.WindowStyle = ProcessWindowStyle.Hidden;
-	tsmuxArgs.Arguments = tempFolder+"\\part0.ts";
+	tsmuxArgs.Arguments = tempFolder+"/part0.ts";
 	
 	
 	
 	//create the left part of the meta file, it contains all the parts to join	
 	string aux="";
 	for(int i=0;i<matches.Count;i++){
-	aux=aux+"\""+tempFolder+"\\part"+i+".ts\"";
+	aux=aux+"\""+tempFolder+"/part"+i+".ts\"";
 	if(i!=matches.Count-1){
 	aux=aux+"+";
 	}
@@ -309,10 +309,10 @@ class Contador {
 
 
 	//save metafile
-	System.IO.File.WriteAllText(tempFolder + "\\meta.meta", metaFile);
+	System.IO.File.WriteAllText(tempFolder + "/meta.meta", metaFile);
 
 	Console.WriteLine("Meta file for tsMuxeR generated");
-	tsmuxArgs.Arguments = tempFolder + "\\meta.meta "+tempFolder+"\\res.ts";
+	tsmuxArgs.Arguments = tempFolder + "/meta.meta "+tempFolder+"/res.ts";
 	
     		try {
 	
@@ -332,7 +332,7 @@ class Contador {
 
 	int error=0;
 	//final file generation
-	while(error<5 && File.Exists(tempFolder+"\\res.ts")){
+	while(error<5 && File.Exists(tempFolder+"/res.ts")){
 	try {
 	//save file as mp4
 	if(nombre==""){
@@ -350,7 +350,7 @@ class Contador {
 	nombre="video"+m+".mp4";
 	m++;
 	}
-	File.Move(tempFolder + "\\res.ts", nombre);
+	File.Move(tempFolder + "/res.ts", nombre);
 	
 	Console.WriteLine("Done!");
 	//delete temp dir
@@ -360,7 +360,7 @@ class Contador {
 	string mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
 	 String rootFolder = Environment.GetEnvironmentVariable("WINDIR");
 	Process process =new Process();
-       process.StartInfo.FileName = rootFolder+"\\explorer.exe"; 
+       process.StartInfo.FileName = rootFolder+"/explorer.exe"; 
        process.StartInfo.Arguments = Directory.GetCurrentDirectory(); 
        process.Start(); 
 
