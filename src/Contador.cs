@@ -41,6 +41,9 @@ class Contador {
 	//total parts added counter
 	public static Contador totalDescargados=new Contador();
 	
+	//parts that could not be downloaded
+	public static Contador totalFallidos=new Contador();
+	
 
 
 	public static void Main (string[] cmdLine)
@@ -96,7 +99,9 @@ class Contador {
 	url = reader.ReadLine();
 	int finRuta=url.IndexOf(" ",6);
 	int inicioRuta = url.IndexOf("http");
+	if(inicioRuta!=-1){
 	url=url.Substring(inicioRuta,finRuta-inicioRuta);
+	}
 
 	writer.WriteLine("HTTP/1.1 200 OK");
 	writer.WriteLine("Connection: Close");
@@ -138,9 +143,12 @@ class Contador {
 		client.DownloadFileAsync(uri, nombre);
 	}//DownLoadFileInBackground2
 	
-	public static void sumaDescargado(object sender, EventArgs e)
+	public static void sumaDescargado(object sender, AsyncCompletedEventArgs e)
 	{
 	    lock (totalDescargados) {
+		if(e.Error!=null || e.Cancelled){
+		totalFallidos.Add();
+		}
 		totalDescargados.Add();
 	    }
 	}
@@ -231,6 +239,11 @@ class Contador {
 	Thread.Sleep(1000);
 	}
 
+	if(totalFallidos.get()>0){
+	Console.WriteLine("could not download "+totalFallidos.get()+" of "+matches.Count+" parts");
+	Directory.Delete(tempFolder, true);
+	return false;
+	}
 	Console.WriteLine("Downloaded");
 
 
@@ -328,6 +341,7 @@ class Contador {
     
     } catch (IOException e) {
         Console.WriteLine(e);
+        return false;
     }
 
 	int error=0;

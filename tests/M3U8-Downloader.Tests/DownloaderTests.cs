@@ -108,6 +108,7 @@ public class DownloaderTests : IDisposable {
 	[InlineData(true, null, "URL out.mp4", "could not download")]
 	[InlineData(true, "#EXTM3U\nlow/list.m3u8\npart0.ts\n", "URL out.mp4", "m3u8 lists Unsupported or no .ts files present")]
 	[InlineData(true, "#EXTM3U\n#EXT-X-ENDLIST\n", "URL out.mp4", "Unsupported m3u8 format")]
+	[InlineData(true, "part0.ts\npart9.ts\n", "URL out.mp4", "could not download 1 of 2 parts")]
 	public void ErrorsAreToldAndLeaveNoTempFolder(bool tsMuxeR, string? playlist, string args, string message) {
 		if (!tsMuxeR) File.Delete(Path.Combine(dir, "tsMuxeR.exe"));
 		Assert.Contains(message, Finish(Start(playlist!, args.Split(' '))));
