@@ -136,12 +136,12 @@ class Contador {
 
 	
 	//download file in the background, used for each m3u8 part
-	public static void DownLoadFileInBackground2(string address, string nombre) {
+	public static void DownLoadFileInBackground(string address, string nombre) {
 	    WebClient client = new WebClient();
 	    Uri uri = new Uri(address);
 	    client.DownloadFileCompleted += new AsyncCompletedEventHandler(sumaDescargado);
 		client.DownloadFileAsync(uri, nombre);
-	}//DownLoadFileInBackground2
+	}//DownLoadFileInBackground
 	
 	public static void sumaDescargado(object sender, AsyncCompletedEventArgs e)
 	{
@@ -221,7 +221,7 @@ class Contador {
 	//download all file parts, in order, use http as protocol
 	foreach (Group match in matches)
 	{
-	DownLoadFileInBackground2(urlParcial+match.Value,tempFolder+"/part"+i+".ts");
+	DownLoadFileInBackground(urlParcial+match.Value,tempFolder+"/part"+i+".ts");
 	i++;
 	}
 
