@@ -370,8 +370,7 @@ class Contador {
 	//delete temp dir
 	Directory.Delete(tempFolder, true);
 	
-	//open uwer folder
-	string mydocpath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+	//open user folder
 	 String rootFolder = Environment.GetEnvironmentVariable("WINDIR");
 	Process process =new Process();
        process.StartInfo.FileName = rootFolder+"/explorer.exe"; 
