@@ -168,7 +168,7 @@ class Contador {
 	WebClient myWebClient = new WebClient();
 	
 			myStringWebResource = myWebClient.DownloadString(url);
-		}catch (Exception e) {
+		}catch (Exception) {
 		Console.WriteLine("could not download \"" + url + "\"");
 		return false;
 		}		
